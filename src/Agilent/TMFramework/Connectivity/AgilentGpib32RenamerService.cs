@@ -24,6 +24,13 @@ namespace Agilent.TMFramework.Connectivity
         private Gpib32ConfigurationMonitor  m_configurationMonitor = null;
         private CommunicationControl        m_clientPipe = null;
 
+        /// <summary>Names the service and lets the SCM deliver pause and continue.</summary>
+        public AgilentGpib32RenamerService()
+        {
+            InitializeComponent();
+            CanPauseAndContinue = true;
+        } // AgilentGpib32RenamerService
+
         /// <summary>
 		/// Initialization.
         /// </summary>
@@ -125,7 +132,7 @@ namespace Agilent.TMFramework.Connectivity
             }
             catch (Exception excep)
             {
-                m_eventLog.WriteEntry("An unexpected error occurred in OnStop: " + excep.ToString());
+                m_eventLog.WriteEntry("An unexpected error occurred in OnPause: " + excep.ToString());
             }
         } // OnPause
 
@@ -150,7 +157,7 @@ namespace Agilent.TMFramework.Connectivity
             }
             catch (Exception excep)
             {
-                m_eventLog.WriteEntry("An unexpected error occurred in OnStop: " + excep.ToString());
+                m_eventLog.WriteEntry("An unexpected error occurred in OnContinue: " + excep.ToString());
             }
         } // OnContinue
 
@@ -178,7 +185,7 @@ namespace Agilent.TMFramework.Connectivity
             }
             catch (Exception excep)
             {
-                m_eventLog.WriteEntry("An unexpected error occurred in OnStart: " + excep.ToString());
+                m_eventLog.WriteEntry("An unexpected error occurred in OnCustomCommand: " + excep.ToString());
             }
         } // OnCustomCommand
     } // class AgilentGpib32RenamerService
