@@ -4,7 +4,7 @@ using System.Threading;
 using Agilent.TMFramework.Connectivity;
 using Xunit;
 
-public class Gpib32ConfigurationMonitorTests
+public class Gpib32ConfigurationMonitorTests : IDisposable
 {
     private readonly Gpib32ConfigurationMonitor m_monitor;
     private string m_messages = "";
@@ -23,6 +23,11 @@ public class Gpib32ConfigurationMonitorTests
         LayFolder();
         m_monitor = Gpib32ConfigurationMonitor.CreateConfigurationMonitor();
         m_monitor.ConfigurationMessage += new Gpib32ConfigurationDelegate(OnMessage);
+    }
+
+    public void Dispose()
+    {
+        m_monitor.Dispose();
     }
 
     private void OnMessage(Gpib32Configuration config, string message)
@@ -52,7 +57,6 @@ public class Gpib32ConfigurationMonitorTests
         m_monitor.ResumeMonitor();
         Assert.Equal("AgilentRouterSet ThirdPartyGpib32Renamed ThirdPartyGpib32Renamed ", Settled());
         Assert.Equal("vendor C", File.ReadAllText("gpib32/gpib-32.thirdparty.dll"));
-        m_monitor.Dispose();
     }
 
     [Fact]
@@ -65,6 +69,5 @@ public class Gpib32ConfigurationMonitorTests
         Assert.Equal("vendor A", File.ReadAllText("gpib32/gpib-32.dll"));
         Assert.False(File.Exists("gpib32/gpib-32.thirdparty.dll"));
         Assert.Equal("", m_messages);
-        m_monitor.Dispose();
     }
 }
