@@ -26,8 +26,9 @@ public class ProjectInstallerTests
     [Fact]
     public void InstallGrantsOnceAndUninstallRemovesOnlyTheGrant()
     {
-        Registry.LocalMachine.CreateSubKey(SERVICE_KEY).Close();
         ProjectInstaller installer = new ProjectInstaller();
+        Assert.Throws<NullReferenceException>(delegate { installer.Install(new Hashtable()); });
+        Registry.LocalMachine.CreateSubKey(SERVICE_KEY).Close();
         installer.Install(new Hashtable());
         installer.Install(new Hashtable());
         Assert.Contains("NI-488", (string)Registry.LocalMachine.OpenSubKey(SERVICE_KEY).GetValue("Description"));

@@ -33,8 +33,7 @@ namespace TelraRia
         }
 
         /// <summary>
-        /// Exceptions are written to the console and swallowed, so installation reports success
-        /// even when the description or the permissions were not set.
+        /// Exceptions are written to the console and rethrown, so the installation fails.
         /// </summary>
         public override void Install(System.Collections.IDictionary stateServer)
         {
@@ -61,6 +60,7 @@ namespace TelraRia
             catch(Exception excep)
             {
                 Console.WriteLine("An exception was thrown during service installation:\n" + excep.ToString());
+                throw;
             }
         }
 

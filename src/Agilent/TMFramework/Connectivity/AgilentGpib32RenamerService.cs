@@ -82,14 +82,20 @@ namespace Agilent.TMFramework.Connectivity
             {
                 // The router is stopped before the monitor is disposed, since it cannot be reached
                 // through the monitor afterwards.
-                m_configurationMonitor.StopAgilentRouter();
-                m_configurationMonitor.Dispose();
-                m_configurationMonitor = null;
+                try
+                {
+                    m_configurationMonitor.StopAgilentRouter();
+                }
+                finally
+                {
+                    m_configurationMonitor.Dispose();
+                    m_configurationMonitor = null;
 
-                // The pipe is disposed after the monitor, so a late configuration message still
-                // finds an open pipe.
-                m_clientPipe.Dispose();
-                m_clientPipe = null;
+                    // The pipe is disposed after the monitor, so a late configuration message still
+                    // finds an open pipe.
+                    m_clientPipe.Dispose();
+                    m_clientPipe = null;
+                }
 
                 base.OnStop();
             }
