@@ -35,20 +35,20 @@ namespace TelraRia
         /// <summary>
         /// Exceptions are written to the console and rethrown, so the installation fails.
         /// </summary>
-        public override void Install(System.Collections.IDictionary stateServer)
+        public override void Install(System.Collections.IDictionary stateSaver)
         {
             try
             {
                 // The base install creates the service key under Services, which must exist before
                 // it is opened for writing below.
-                base.Install(stateServer);
+                base.Install(stateSaver);
 
                 // Open the HKEY_LOCAL_MACHINE\SYSTEM key 
-                RegistryKey hkml, hkcu, rk;
+                RegistryKey hklm, cset, rk;
 
-                hkml = Registry.LocalMachine.OpenSubKey("System");
-                hkcu = hkml.OpenSubKey("CurrentControlSet");
-                rk = hkcu.OpenSubKey("Services");
+                hklm = Registry.LocalMachine.OpenSubKey("System");
+                cset = hklm.OpenSubKey("CurrentControlSet");
+                rk = cset.OpenSubKey("Services");
                 // Only this key is opened writable; the parent keys are opened read-only.
                 rk = rk.OpenSubKey(serviceInstaller1.ServiceName, true);
                 rk.SetValue("Description", "This service monitors the gpib-32.dll file containing the I/O API known as \"NI-488\" and keeps both Agilent and one third-party GPIB vendor's implementation of that I/O API simultaneously available for use.");
@@ -67,17 +67,17 @@ namespace TelraRia
         /// <summary>
         /// Removes the permissions granted to the service and uninstalls it.
         /// </summary>
-        /// <param name="stateServer"></param>
-        public override void Uninstall(System.Collections.IDictionary stateServer)
+        /// <param name="savedState"></param>
+        public override void Uninstall(System.Collections.IDictionary savedState)
         {
             try
             {
                 // Open the HKEY_LOCAL_MACHINE\SYSTEM key 
-                RegistryKey hkml, hkcu, rk;
+                RegistryKey hklm, cset, rk;
 
-                hkml = Registry.LocalMachine.OpenSubKey("System");
-                hkcu = hkml.OpenSubKey("CurrentControlSet");
-                rk = hkcu.OpenSubKey("Services");
+                hklm = Registry.LocalMachine.OpenSubKey("System");
+                cset = hklm.OpenSubKey("CurrentControlSet");
+                rk = cset.OpenSubKey("Services");
                 // The key is opened but never written to; removing the permissions needs only the
                 // service name.
                 rk = rk.OpenSubKey(serviceInstaller1.ServiceName, true);
@@ -95,7 +95,7 @@ namespace TelraRia
             {
                 // The base uninstall runs in finally, so the service is removed even when revoking
                 // its permissions fails.
-                base.Uninstall(stateServer);
+                base.Uninstall(savedState);
             }
         }
         #region Component Designer generated code
