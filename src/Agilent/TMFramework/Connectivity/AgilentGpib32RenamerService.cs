@@ -168,7 +168,7 @@ namespace Agilent.TMFramework.Connectivity
         } // OnContinue
 
         ///<summary>
-        /// Handels custom commands received from the client by OnCommand.
+        /// Handles custom commands received from the client by OnCommand.
         ///</summary>
         ///<param name="command">[Integer] A valid command as defined by the SDK is received and passed as a parameter.</param>
         protected override void OnCustomCommand(int command)
